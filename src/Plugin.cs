@@ -492,4 +492,33 @@ namespace ExtractionConfirmationButton
     {
         private static void Prefix(string saveFileName) => Plugin.Instance?.LoadForLobby(saveFileName);
     }
+
+    /// <summary>
+    /// Hangs the bulb over the point from its per-frame update; Install ignores repeated calls.
+    /// </summary>
+    [HarmonyPatch(typeof(ExtractionPoint), "Update")]
+    internal static class PointInstallPatch
+    {
+        private static void Postfix(ExtractionPoint __instance) => PullBulb.Install(__instance);
+    }
+
+    /// <summary>
+    /// A request for Success runs only when the bulb allows it; every other state goes through.
+    /// </summary>
+    [HarmonyPatch(typeof(ExtractionPoint), "StateSet")]
+    internal static class PointSuccessPatch
+    {
+        private static bool Prefix(ExtractionPoint __instance, ExtractionPoint.State _state) =>
+            _state != ExtractionPoint.State.Success || PullBulb.AllowSuccess(__instance);
+    }
+
+    /// <summary>
+    /// Runs ahead of the grabber's per-frame grab check; false keeps the native check from running.
+    /// </summary>
+    [HarmonyPatch(typeof(PhysGrabber), "RayCheck")]
+    internal static class GrabCheckPatch
+    {
+        private static bool Prefix(PhysGrabber __instance, ref bool _grab, LayerMask ___mask) =>
+            PullBulb.CheckGrab(__instance, ref _grab, ___mask);
+    }
 }
