@@ -99,7 +99,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         /// <summary>
         /// Binding a key twice gives the same entry.
@@ -130,7 +129,7 @@ namespace BepInEx.Configuration
         internal void Store(string section, string key, string text)
         {
             stored[section][key] = text;
-            if (SaveOnConfigSet) Save();
+            Save();
         }
 
         public void Save()

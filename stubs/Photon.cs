@@ -39,6 +39,9 @@ namespace Photon.Realtime
 {
     public class Player
     {
+        /// <summary>
+        /// The start's way in, for the owners of the players' views.
+        /// </summary>
         public Player(int actorNumber) => ActorNumber = actorNumber;
         public int ActorNumber { get; }
     }
@@ -48,7 +51,7 @@ namespace Photon.Realtime
         void OnEvent(EventData photonEvent);
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, MasterClient }
 
     public class RaiseEventOptions
     {

@@ -42,19 +42,21 @@ namespace ExtractionConfirmationButton.Tests
             Directory.Delete(ConfigFolder, true);
         }
 
-        protected static ExtractionPoint.State State(Level level) => Program.PointState(level.Point);
+        protected static ExtractionPoint.State StateOf(Level level) => Program.PointState(level.Point);
 
         protected static void Frames(float seconds, Func<bool> until = null) => Level.Run(seconds, false, until ?? (() => false));
 
         /// <summary>
-        /// The singleplayer start: plugin, menu action, level, point activated; frames run until
-        /// the lamp hangs ready (or a second passes where none comes).
+        /// The start of a run of save A: plugin, menu action, level, point activated; frames run
+        /// until the lamp hangs ready (or three seconds pass where none comes). The host builds
+        /// both players of a room; the singleplayer is actor 0.
         /// </summary>
-        protected static Level Solo(int haul, bool shop = false)
+        protected static Level Start(int haul, bool shop = false, bool host = false)
         {
             Program.Load(null, "A");
-            SemiFunc.MenuActionSingleplayerGame("A");
-            Level level = Level.Build(0);
+            if (host) SemiFunc.MenuActionHostGame("A");
+            else SemiFunc.MenuActionSingleplayerGame("A");
+            Level level = host ? Level.Build(1, 1, 2) : Level.Build(0);
             level.Point.Activate(Program.Goal, haul, shop);
             Frames(3f, () => Ready(level));
             return level;
@@ -66,16 +68,25 @@ namespace ExtractionConfirmationButton.Tests
         protected static bool Ready(Level level) => level.Point.GetComponentsInChildren<BoxCollider>(true).Any(area => area.enabled);
 
         /// <summary>
-        /// Plays the player's whole tug, then a few seconds more.
+        /// The lamp's socket, which carries its light.
         /// </summary>
-        protected static void Tug(Level level, float metres)
+        protected static Transform Socket(Level level) => level.Point.GetComponentsInChildren<Light>(true).Single().transform;
+
+        /// <summary>
+        /// Plays the player's whole tug, then a few seconds more; true if the player got hold.
+        /// </summary>
+        protected static bool Tug(Level level, float metres, Action everyFrame = null)
         {
             var player = new Tugger(level, metres);
+            bool grabbed = false;
             Frames(6f, () =>
             {
                 player.Play();
+                everyFrame?.Invoke();
+                grabbed |= level.Local.grabbed;
                 return false;
             });
+            return grabbed;
         }
 
         protected static int FreePort()
