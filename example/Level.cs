@@ -117,6 +117,7 @@ namespace ExtractionConfirmationButton.Example
         private readonly Level level;
         private readonly float tug;
         private Vector3 grabPoint;
+        private bool pressed;
         private float held;
         private int waited;
 
@@ -126,7 +127,6 @@ namespace ExtractionConfirmationButton.Example
             this.tug = tug;
         }
 
-        public bool Pressed { get; private set; }
         public bool Done { get; private set; }
 
         /// <summary>
@@ -134,12 +134,12 @@ namespace ExtractionConfirmationButton.Example
         /// </summary>
         public void Play()
         {
-            if (!Pressed)
+            if (!pressed)
             {
                 BoxCollider lamp = level.Point.GetComponentsInChildren<BoxCollider>(false).FirstOrDefault(area => area.enabled);
                 if (lamp == null) return;
                 level.Look(lamp.transform.position + Vector3.down * 0.15f);
-                Pressed = true;
+                pressed = true;
             }
             else if (held > 0f || level.Local.grabbed)
             {
@@ -149,7 +149,7 @@ namespace ExtractionConfirmationButton.Example
                 Done |= held > 1.5f;
             }
             else Done |= ++waited > 60;
-            GameInput.SetGrab(Pressed && !Done);
+            GameInput.SetGrab(pressed && !Done);
         }
     }
 }

@@ -114,11 +114,10 @@ public class ExtractionPoint : MonoBehaviour
     /// The start's way in: the point activated as the game does, with its goal fetched, the tube
     /// raised and the haul on the platform given.
     /// </summary>
-    public void Activate(int goal, int haul, bool shop = false)
+    public void Activate(int goal, int haul)
     {
         haulGoal = goal;
         haulCurrent = haul;
-        isShop = shop;
         haulGoalFetched = true;
         tubeSlamDownEval = 1f;
         StateSet(State.Active);

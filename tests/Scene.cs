@@ -24,6 +24,7 @@ namespace ExtractionConfirmationButton.Tests
     {
         protected static readonly Action<ExtractionPoint, ExtractionPoint.State> SetState =
             AccessTools.MethodDelegate<Action<ExtractionPoint, ExtractionPoint.State>>(AccessTools.Method(typeof(ExtractionPoint), "StateSet"));
+        private static readonly AccessTools.FieldRef<ExtractionPoint, bool> IsShop = AccessTools.FieldRefAccess<ExtractionPoint, bool>("isShop");
         protected readonly string ConfigFolder = Directory.CreateTempSubdirectory().FullName;
 
         protected Scene()
@@ -57,7 +58,8 @@ namespace ExtractionConfirmationButton.Tests
             if (host) SemiFunc.MenuActionHostGame("A");
             else SemiFunc.MenuActionSingleplayerGame("A");
             Level level = host ? Level.Build(1, 1, 2) : Level.Build(0);
-            level.Point.Activate(Program.Goal, haul, shop);
+            IsShop(level.Point) = shop;
+            level.Point.Activate(Program.Goal, haul);
             Frames(3f, () => Ready(level));
             return level;
         }
