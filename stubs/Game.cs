@@ -37,7 +37,7 @@ public static class GameInput
     public static void SetLevel(bool running)
     {
         level = running;
-        if (running) Resources.Assets[LampArt.Path] = LampArt.Placeholder();
+        if (running && !Resources.Load<GameObject>(LampArt.Path)) Resources.Assets[LampArt.Path] = LampArt.Placeholder();
     }
 }
 
