@@ -99,11 +99,12 @@ namespace ExtractionConfirmationButton.Example
             Level.Run(60f, true, () =>
             {
                 GameObject lamp = level.Lamp;
-                if (!appeared && lamp && lamp.activeSelf) Console.WriteLine("[Guest] The replica lamp appears.");
-                appeared |= lamp && lamp.activeSelf;
-                if (!acknowledged && lamp && Acknowledged(level.Point.GetComponent<PullBulb>())) Console.WriteLine("[Guest] The host acknowledges the grab.");
-                acknowledged |= lamp && Acknowledged(level.Point.GetComponent<PullBulb>());
-                if (appeared && !lamp.activeSelf && hidden++ == 0) Console.WriteLine("[Guest] The replica lamp hides.");
+                bool shown = lamp && lamp.activeSelf, held = lamp && Acknowledged(level.Point.GetComponent<PullBulb>());
+                if (shown && !appeared) Console.WriteLine("[Guest] The replica lamp appears.");
+                if (held && !acknowledged) Console.WriteLine("[Guest] The host acknowledges the grab.");
+                if (appeared && !shown && hidden++ == 0) Console.WriteLine("[Guest] The replica lamp hides.");
+                appeared |= shown;
+                acknowledged |= held;
                 player.Play();
                 return hidden > 30;
             });
