@@ -82,8 +82,9 @@ namespace ExtractionConfirmationButton.Example
             string id = typeof(Plugin).GetCustomAttribute<BepInPlugin>().GUID;
             Chainloader.PluginInfos[id] = new PluginInfo { Instance = new GameObject("BepInEx_Manager").AddComponent<Plugin>() };
             Chainloader.PluginInfos[CompanionId] = new PluginInfo();
-            if (choice != null) ((Plugin)Chainloader.PluginInfos[id].Instance).SetCombinedChoice(choice == "on", save);
-            return (Plugin)Chainloader.PluginInfos[id].Instance;
+            var plugin = (Plugin)Chainloader.PluginInfos[id].Instance;
+            if (choice != null) plugin.SetCombinedChoice(choice == "on", save);
+            return plugin;
         }
 
         /// <summary>

@@ -87,7 +87,12 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() => components.Where(c => c).OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() => Living<T>().FirstOrDefault();
+
+        /// <summary>
+        /// The components of type T that are not destroyed.
+        /// </summary>
+        internal IEnumerable<T> Living<T>() => components.Where(c => c).OfType<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
 
         /// <summary>
@@ -171,7 +176,7 @@ namespace UnityEngine
         private static void Collect<T>(Transform at, bool includeInactive, List<T> found)
         {
             if (!includeInactive && !at.gameObject.activeInHierarchy) return;
-            found.AddRange(at.gameObject.components.Where(c => c).OfType<T>());
+            found.AddRange(at.gameObject.Living<T>());
             foreach (Transform child in at.children) Collect(child, includeInactive, found);
         }
 
@@ -253,19 +258,18 @@ namespace UnityEngine
     public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        private Vector3 local;
         private Quaternion localRotation = Quaternion.identity;
 
         public Transform parent { get; private set; }
-        public Vector3 localPosition { get => local; set => local = value; }
+        public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
 
         public Vector3 position
         {
-            get => parent == null ? local : parent.TransformPoint(local);
-            set => local = parent == null ? value : parent.InverseTransformPoint(value);
+            get => parent == null ? localPosition : parent.TransformPoint(localPosition);
+            set => localPosition = parent == null ? value : parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
@@ -321,7 +325,7 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
             FrameStarted?.Invoke();
-            var behaviours = GameObject.Scene.ToList().SelectMany(o => o.components.OfType<Behaviour>().ToList()).ToList();
+            var behaviours = GameObject.Scene.SelectMany(o => o.components.OfType<Behaviour>()).ToList();
             foreach (Behaviour behaviour in behaviours) if (behaviour.Runs) behaviour.Send("Update");
             foreach (Behaviour behaviour in behaviours) if (behaviour.Runs) behaviour.Send("LateUpdate");
         }
@@ -652,7 +656,7 @@ namespace UnityEngine
 
         private static IEnumerable<RaycastHit> Cast(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
-            foreach (GameObject holder in GameObject.Scene.ToList())
+            foreach (GameObject holder in GameObject.Scene)
             {
                 if ((layerMask & (1 << holder.layer)) == 0 || !holder.activeInHierarchy) continue;
                 foreach (Collider collider in holder.components.OfType<Collider>())
