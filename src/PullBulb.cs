@@ -635,7 +635,8 @@ namespace ExtractionConfirmationButton
             {
                 return;
             }
-            if (ItemInfoUI.instance)
+            // Only the player who holds the bulb here sees the prompt; a guest's tug shows none.
+            if (remoteActor == 0 && ItemInfoUI.instance)
             {
                 ItemInfoUI.instance.ItemInfoText(
                     null, "Tug down or back", false);
