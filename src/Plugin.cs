@@ -16,7 +16,6 @@ using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
-using TMPro;
 using UnityEngine;
 
 namespace ExtractionConfirmationButton
@@ -92,7 +91,7 @@ namespace ExtractionConfirmationButton
                 return;
             ExtractionPoint point = PhotonView.Find(pointId)?.GetComponent<ExtractionPoint>();
             // Covers both a null result from Find and a destroyed Unity object.
-            if (point == null || !point) return;
+            if (!point) return;
 
             if (rawType == (int)Message.Pose)
             {
@@ -228,8 +227,8 @@ namespace ExtractionConfirmationButton
         internal bool Raycast(Ray ray, float reach, out RaycastHit closest)
         {
             closest = default;
-            // An axis-aligned bounds test rejects most rays before any capsule is tested.
             if (!grabbable) return false;
+            // An axis-aligned bounds test rejects most rays before any capsule is tested.
             Bounds bounds = line.bounds;
             // Expanding by the whole diameter keeps every capsule's radius inside the box.
             bounds.Expand(grabDiameter);

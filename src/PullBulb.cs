@@ -351,13 +351,13 @@ namespace ExtractionConfirmationButton
         /// </summary>
         internal static void ReceiveSnapshot(ExtractionPoint point, object[] data)
         {
-            // An enabled snapshot must carry exactly 87 cable floats; a disabled one may carry any
-            // length.
+            // An enabled snapshot must carry exactly SnapshotSize cable floats; a disabled one may
+            // carry any length.
             if (data.Length != 9 || !(data[1] is bool enabled) || !(data[2] is bool awaitingGrab) ||
                 !(data[3] is int state) || state < (int)Phase.Hidden || state > (int)Phase.Dropping ||
                 !(data[4] is bool finishedState) || !(data[5] is int remoteActorState) ||
                 !(data[6] is Vector3 socketPosition) || !(data[7] is Quaternion rotation) ||
-                !(data[8] is float[] cableState) || (enabled && cableState.Length != 87))
+                !(data[8] is float[] cableState) || (enabled && cableState.Length != LampCable.SnapshotSize))
             {
                 return;
             }
@@ -489,7 +489,7 @@ namespace ExtractionConfirmationButton
             }
             // Any solid object of the grabber's mask in front of the nearest bulb hit hands the
             // frame back to the native grab.
-            if (!target || Physics.Raycast(ray, distance, (int)mask, QueryTriggerInteraction.Ignore))
+            if (!target || Physics.Raycast(ray, distance, mask, QueryTriggerInteraction.Ignore))
             {
                 return true;
             }
@@ -715,7 +715,7 @@ namespace ExtractionConfirmationButton
             if (distance <= 0.01f || distance > grabber.grabRange + 0.65f ||
                 ((hit - lamp.position).sqrMagnitude > 0.36f && !cable.IsNear(hit, CableStretch)) ||
                 Physics.Raycast(vision.position, toTarget / distance,
-                    Mathf.Max(0f, distance - 0.12f), (int)GrabMask(grabber),
+                    Mathf.Max(0f, distance - 0.12f), GrabMask(grabber),
                     QueryTriggerInteraction.Ignore))
             {
                 return;
