@@ -689,8 +689,8 @@ namespace ExtractionConfirmationButton
         /// Host validation of a guest's request. The bulb must be Ready, visible, with no pending
         /// state change and the point Active or done. The aim must be within 0.6 m of the hit. The
         /// hit must be within grabRange + 0.65 of the guest's eye (4.65 m for a range of 4), within
-        /// 0.6 m of the lamp or near the cable, and unobstructed to 0.12 m short of it. A rejection
-        /// is silent, leaving remoteActor at 0.
+        /// 0.6 m of the lamp or 0.24 m of the cable, and unobstructed to 0.12 m short of it. A
+        /// rejection is silent, leaving remoteActor at 0.
         /// </summary>
         internal void BeginRemote(int actor, PhysGrabber grabber, Vector3 hit, Vector3 aim)
         {
@@ -713,7 +713,7 @@ namespace ExtractionConfirmationButton
             var toTarget = hit - vision.position;
             var distance = toTarget.magnitude;
             if (distance <= 0.01f || distance > grabber.grabRange + 0.65f ||
-                ((hit - lamp.position).sqrMagnitude > 0.36f && !cable.IsNear(hit, CableStretch)) ||
+                ((hit - lamp.position).sqrMagnitude > 0.36f && !cable.IsNear(hit, 0.24f)) ||
                 Physics.Raycast(vision.position, toTarget / distance,
                     Mathf.Max(0f, distance - 0.12f), GrabMask(grabber),
                     QueryTriggerInteraction.Ignore))
@@ -980,8 +980,8 @@ namespace ExtractionConfirmationButton
         }
 
         /// <summary>
-        /// Uses the top of the first child mesh named "small screen plane"; otherwise an offset
-        /// from the haul goal screen, or 3.45 m above the platform.
+        /// Uses the top of the first child mesh named "small screen plane"; otherwise 0.26 m above
+        /// the haul goal screen, or 3.45 m above the platform.
         /// </summary>
         private float HaulDisplayTop()
         {
@@ -994,7 +994,7 @@ namespace ExtractionConfirmationButton
                 }
             }
             return point.haulGoalScreen
-                ? point.haulGoalScreen.transform.position.y + AcceptanceFlashTime
+                ? point.haulGoalScreen.transform.position.y + 0.26f
                 : point.platform.position.y + 3.45f;
         }
 
@@ -1360,9 +1360,9 @@ namespace ExtractionConfirmationButton
             fallback.EnableKeyword("_EMISSION");
             AddPrimitive(PrimitiveType.Cylinder, new Vector3(0f, -0.05f, 0f),
                 new Vector3(0.10f, 0.05f, 0.10f),
-                NewMaterial("Standard", new Color(GlassCenterBelowSocket, 0.19f, 0.14f)));
+                NewMaterial("Standard", new Color(0.22f, 0.19f, 0.14f)));
             bulbRenderer = AddPrimitive(PrimitiveType.Sphere, new Vector3(0f, -0.195f, 0f),
-                new Vector3(0.16f, GlassCenterBelowSocket, 0.16f), fallback);
+                new Vector3(0.16f, 0.22f, 0.16f), fallback);
         }
 
         /// <summary>
