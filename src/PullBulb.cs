@@ -468,9 +468,9 @@ namespace ExtractionConfirmationButton
                 {
                     continue;
                 }
-                var localState = PointState(bulb.point);
-                if (localState != ExtractionPoint.State.Active &&
-                    localState != ExtractionPoint.State.HaulGoalReachedDone)
+                var pointState = PointState(bulb.point);
+                if (pointState != ExtractionPoint.State.Active &&
+                    pointState != ExtractionPoint.State.HaulGoalReachedDone)
                 {
                     continue;
                 }
@@ -516,14 +516,14 @@ namespace ExtractionConfirmationButton
         /// For cable hits, cableGrip is pointed at the struck cable collider before the native grab
         /// starts. The hold is recorded only if the grabber actually ended up on that transform.
         /// </summary>
-        private void TakeHold(PhysGrabber grabber, Transform eye, RaycastHit target)
+        private void TakeHold(PhysGrabber grabber, Transform eye, RaycastHit hit)
         {
-            var targetTransform = target.collider.transform;
-            if (target.collider != lampHitbox)
+            var targetTransform = hit.collider.transform;
+            if (hit.collider != lampHitbox)
             {
                 cableGrip.colliderTransform = targetTransform;
             }
-            StartNativeGrab(grabber, target, null);
+            StartNativeGrab(grabber, hit, null);
             if (!grabber.grabbed ||
                 grabber.grabbedObjectTransform != targetTransform)
             {
@@ -539,7 +539,7 @@ namespace ExtractionConfirmationButton
                 guestGrabStarted = Time.unscaledTime;
                 nextNetworkTime = guestGrabStarted;
                 BulbNetwork.Begin(ViewId, grabber.photonView.ViewID,
-                    target.point, grabber.physGrabPointPlane.position);
+                    hit.point, grabber.physGrabPointPlane.position);
                 return;
             }
             StartTug(eye.position, grabber.physGrabPointPlane.position);
@@ -611,18 +611,15 @@ namespace ExtractionConfirmationButton
             var tensionSquared = tension * tension;
             // At low tension the lamp follows at 55% of the hand's movement; at full tension it
             // overshoots to 125%.
-            var releaseOffset = movement * Mathf.Lerp(0.55f, 1.25f, tensionSquared);
+            var targetOffset = movement * Mathf.Lerp(0.55f, 1.25f, tensionSquared);
             // Exponential smoothing independent of frame rate, at rate 18 per second.
-            handOffset = Vector3.Lerp(handOffset, releaseOffset,
+            handOffset = Vector3.Lerp(handOffset, targetOffset,
                 1f - Mathf.Exp(-18f * Time.deltaTime));
-            var hangingSocket = HangingSocket();
-            var handSocket = hangingSocket + handOffset;
-            var endpoint = handSocket - shaftAnchor;
+            var handSocket = HangingSocket() + handOffset;
             // Keeps the socket within the cable's reach from the anchor; for example, an 11 m
             // cable at full tension allows 11.24 m.
-            endpoint = shaftAnchor +
-                Vector3.ClampMagnitude(endpoint, cableLength + CableStretch * tensionSquared);
-            SetPose(endpoint);
+            SetPose(shaftAnchor +
+                Vector3.ClampMagnitude(handSocket - shaftAnchor, cableLength + CableStretch * tensionSquared));
             // Socket velocity is measured from actual frame-to-frame motion and capped at 2.8 m/s.
             var observedSocket = lamp.position - Vector3.up * supportLift;
             var frameTime = Mathf.Max(Time.deltaTime, 0.001f);
@@ -699,9 +696,9 @@ namespace ExtractionConfirmationButton
             {
                 return;
             }
-            var localState = PointState(point);
-            if (localState != ExtractionPoint.State.Active &&
-                localState != ExtractionPoint.State.HaulGoalReachedDone)
+            var pointState = PointState(point);
+            if (pointState != ExtractionPoint.State.Active &&
+                pointState != ExtractionPoint.State.HaulGoalReachedDone)
             {
                 return;
             }
@@ -821,10 +818,10 @@ namespace ExtractionConfirmationButton
                 RenderReplica();
                 return;
             }
-            var localState = PointState(point);
+            var pointState = PointState(point);
             // While the point sits in MiniGame after a reject, the bulb stays red and hanging; it
             // re-arms only once the state moves on.
-            if (localState == ExtractionPoint.State.MiniGame &&
+            if (pointState == ExtractionPoint.State.MiniGame &&
                 (phase == Phase.RejectPending || phase == Phase.Rejected))
             {
                 phase = Phase.Rejected;
@@ -832,17 +829,17 @@ namespace ExtractionConfirmationButton
                 UpdateGlow();
                 return;
             }
-            var available = localState == ExtractionPoint.State.HaulGoalReachedDone;
+            var available = pointState == ExtractionPoint.State.HaulGoalReachedDone;
             // Leaving Active means the Success request took effect, so the bulb is stowed and
             // later re-lowering skips PlaceAtShaft.
             if (phase == Phase.AwaitingResult &&
-                localState != ExtractionPoint.State.Active)
+                pointState != ExtractionPoint.State.Active)
             {
                 phase = Phase.Stowed;
             }
             // In any other state, a pull is dropped back to Ready and grabbing is disabled; in
             // Unlocked and ExtractionPointSuccess the bulb is hidden.
-            if (!available && localState != ExtractionPoint.State.Active)
+            if (!available && pointState != ExtractionPoint.State.Active)
             {
                 if (phase == Phase.Held)
                 {
@@ -854,8 +851,8 @@ namespace ExtractionConfirmationButton
                 {
                     SetGrabEnabled(false);
                 }
-                if (visuals.activeSelf && (localState == ExtractionPoint.State.Unlocked ||
-                    localState == ExtractionPoint.State.ExtractionPointSuccess))
+                if (visuals.activeSelf && (pointState == ExtractionPoint.State.Unlocked ||
+                    pointState == ExtractionPoint.State.ExtractionPointSuccess))
                 {
                     visuals.SetActive(false);
                 }
@@ -1035,20 +1032,20 @@ namespace ExtractionConfirmationButton
         }
 
         /// <summary>
-        /// The local elapsed is this frame's capped step, while this.elapsed is the retraction
-        /// clock. Returning runs it back at double speed. opening is the fraction of vertical
-        /// travel at which the socket reaches the shaft opening, at least 0.12. Sideways travel
-        /// toward the anchor finishes by that fraction.
+        /// elapsed is the retraction clock, advanced by this frame's capped step; returning runs it
+        /// back at double speed. opening is the fraction of vertical travel at which the socket
+        /// reaches the shaft opening, at least 0.12. Sideways travel toward the anchor finishes by
+        /// that fraction.
         /// </summary>
         private void AnimateRetraction()
         {
             var returning = phase == Phase.Returning;
-            var elapsed = Mathf.Min(Time.deltaTime, 0.05f);
-            this.elapsed = Mathf.Clamp(
-                this.elapsed + (returning ? -2f * elapsed : elapsed), 0f, retractionTime);
+            var step = Mathf.Min(Time.deltaTime, 0.05f);
+            elapsed = Mathf.Clamp(
+                elapsed + (returning ? -2f * step : step), 0f, retractionTime);
             var opening = Mathf.Max(0.12f, Mathf.InverseLerp(
                 retractionStart.y, RetractedSocket.y, shaftOpening.y));
-            var progress = RetractionTravel(this.elapsed / retractionTime, opening);
+            var progress = RetractionTravel(elapsed / retractionTime, opening);
             var socketPosition = Vector3.Lerp(retractionStart, RetractedSocket, progress);
             var lateralProgress = Mathf.SmoothStep(
                 0f, 1f, Mathf.InverseLerp(0f, opening, progress));
@@ -1059,12 +1056,12 @@ namespace ExtractionConfirmationButton
             // the shaft and starts AwaitingResult.
             if (returning)
             {
-                if (this.elapsed <= 0f)
+                if (elapsed <= 0f)
                 {
                     phase = Phase.RejectPending;
                 }
             }
-            else if (this.elapsed >= retractionTime)
+            else if (elapsed >= retractionTime)
             {
                 phase = Phase.AwaitingResult;
                 visuals.SetActive(false);
@@ -1179,13 +1176,13 @@ namespace ExtractionConfirmationButton
             var length = phase == Phase.Dropping || reeling
                 ? Vector3.Distance(shaftAnchor, socketPosition)
                 : cableLength;
-            var handlePosition = cable.Update(
+            var cableDirection = cable.Update(
                 shaftAnchor, socketPosition, length, Time.deltaTime, reeling);
-            handlePosition.y = Mathf.Max(handlePosition.y, 0.35f);
-            var socketToGlass =
-                handlePosition.normalized - swingVelocity * GlassCenterBelowSocket;
+            cableDirection.y = Mathf.Max(cableDirection.y, 0.35f);
+            var lampAxis =
+                cableDirection.normalized - swingVelocity * GlassCenterBelowSocket;
             var lean = Vector3.ClampMagnitude(
-                Vector3.ProjectOnPlane(socketToGlass, Vector3.up), 0.55f);
+                Vector3.ProjectOnPlane(lampAxis, Vector3.up), 0.55f);
             lamp.SetPositionAndRotation(socketPosition,
                 Quaternion.FromToRotation(Vector3.up, Vector3.up + lean) * transform.rotation);
         }
@@ -1243,7 +1240,7 @@ namespace ExtractionConfirmationButton
             var lit = !finished;
             var litChanged = glow.enabled != lit;
             var tint = finished ? UnlitTint : Color.white;
-            var clip = WaitingGlow;
+            var lightColor = WaitingGlow;
             var emission = WarmEmission;
             if (finished)
             {
@@ -1251,18 +1248,18 @@ namespace ExtractionConfirmationButton
             }
             else if (phase == Phase.AcceptedFlash || phase == Phase.Retracting || phase == Phase.AwaitingResult)
             {
-                clip = AcceptedGlow;
+                lightColor = AcceptedGlow;
                 emission = AcceptedGlow * 1.8f;
             }
             else if (phase == Phase.Returning || phase == Phase.RejectPending || phase == Phase.Rejected)
             {
-                clip = RejectedGlow;
+                lightColor = RejectedGlow;
                 emission = RejectedGlow * 1.8f;
             }
             var approach = finished ? 1f : 1f - Mathf.Exp(-20f * Time.deltaTime);
             var nextTint = Color.Lerp(shownTint, tint, approach);
             var nextEmission = Color.Lerp(shownEmission, emission, approach);
-            var nextLight = Color.Lerp(shownLight, clip, approach);
+            var nextLight = Color.Lerp(shownLight, lightColor, approach);
             // Skips the property block write once the colours have converged.
             if (!litChanged && nextTint == shownTint && nextEmission == shownEmission && nextLight == shownLight)
             {
